@@ -452,7 +452,7 @@ public partial class MainWindow
             // The setting is written before the restart so the elevated instance sees it. It is
             // reset below if the elevated restart does not happen.
             PrideBex.Launcher.Core.Settings.Set("run_as_admin", "1");
-            if (PrideBex.Launcher.Core.Elevation.Restart(root!, asAdmin: true))
+            if (PrideBex.Launcher.Core.Elevation.Restart(root!, autoPlay: true))
             {
                 // Cancel first so the live loop and pending awaits stop before the application
                 // shuts down.

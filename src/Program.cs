@@ -57,7 +57,7 @@ public static class Program
             var w = new MainWindow { WindowStartupLocation = WindowStartupLocation.Manual,
                 Left = -4000, Top = -4000, ShowInTaskbar = false };
             w.Show();
-            w.ShowSample(compact: view == "card");
+            w.ShowSample(withCard: view == "card");
             // Forces measure and arrange now, so ActualWidth and ActualHeight hold real sizes for
             // the bitmap.
             w.UpdateLayout();

@@ -12,7 +12,7 @@ public static class Report
     /// A null root skips the game-folder logs and onedrive_folder reports False. A null manifest
     /// leaves release empty.
     /// </summary>
-    public static void Save(string zipPath, string? root, Manifest? manifest)
+    public static void Save(string zipPath, string? root = null, Manifest? manifest = null)
     {
         File.Delete(zipPath);   // Create mode refuses a file that already exists
         using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);

@@ -201,7 +201,7 @@ public static class SelfTest
                 // A record that is not banned must parse to null.
                 var clean = BanStatus.Parse("{\"banned\":false}");
                 log.WriteLine($"id={id} banned={open} clean={clean?.ToString() ?? "null"}");
-                var good = id == "38be618e92002663caf907ed0b647420410a76690021e149bca0f81d8cfc969e"
+                var good = id == "484b34491207face2b4f4659eb6b79982b8b3e02bef53cbc7e141a505b7fd8ae"
                     && clean is null && open is { } b
                     && b.Reason == "Cheating: speed hack (game clock modified)"
                     && b.Appeal == "https://discord.gg/abcd1234"
@@ -256,11 +256,11 @@ public static class SelfTest
                     && handshake.payload["v"]?.GetValue<int>() == 1
                     && set.op == 1 && (string?)set.payload["cmd"] == "SET_ACTIVITY"
                     && (string?)activity["details"] == "Playing Assault Fire Reborn"
-                    && (string?)activity["state"] == "Server: play.example"
+                    && (string?)activity["state"] == "Server: pridebex.example"
                     && activity["timestamps"]!["start"]!.GetValue<long>() == 1792770000
                     && (string?)activity["assets"]!["large_image"] == "logo"
                     && buttons.Count == 2
-                    && buttons.All(b => ((string?)b!["label"])!.Length <= 32 && ((string?)b["url"])!.StartsWith("http://play.example/"))
+                    && buttons.All(b => ((string?)b!["label"])!.Length <= 32 && ((string?)b["url"])!.StartsWith("http://pridebex.example/"))
                     && (string?)clear.payload["cmd"] == "SET_ACTIVITY" && clear.payload["args"]!["activity"] is null
                     && idle.ElapsedMilliseconds < 8000;
                 return ok ? 0 : 1;

@@ -149,7 +149,7 @@ public sealed class DiscordPresence : IDisposable
     }
 
     /// <summary>One frame, the inverse of <see cref="Frame"/>.</summary>
-    public static async Task<(int Opcode, JsonNode? Body)> ReadFrameAsync(Stream pipe, CancellationToken ct)
+    public static async Task<(int op, JsonNode? payload)> ReadFrameAsync(Stream pipe, CancellationToken ct)
     {
         var head = new byte[8];
         await pipe.ReadExactlyAsync(head, ct);

@@ -27,7 +27,7 @@ public static class Elevation
 
     /// <summary>Re-launch this same exe elevated; false only when the player declined the
     /// UAC prompt.</summary>
-    public static bool Restart(string? gameRoot, bool autoPlay)
+    public static bool Restart(string? gameRoot, bool autoPlay = false)
     {
         var arguments = new List<string>();
         if (autoPlay)

@@ -147,7 +147,7 @@ public static class GameInstall
     /// <summary>Which of several installs to keep, and which one is worth seeding a new install from. The
     /// first install of ours outside OneDrive is kept; otherwise the first folder found is the seed, and an
     /// install of ours is preferred over another server's.</summary>
-    public static (string? Ours, string? Seed) Pick(IEnumerable<string> found, Func<string, bool> ours)
+    public static (string? Root, string? SeedFrom) Pick(IEnumerable<string> found, Func<string, bool> ours)
     {
         string? seed = null;
         foreach (var root in found)
@@ -178,7 +178,7 @@ public static class GameInstall
 
     /// <summary>Remember a folder the player chose. Another server's install is refused with a message; a
     /// folder that is not a game but already holds files gets an "AF Reborn" subfolder inside it.</summary>
-    public static string? Choose(string picked, string? previous)
+    public static string? Choose(string picked, string? previous = null)
     {
         // Returns a message for the player, or null when the choice was accepted or nothing
         // changed.
