@@ -10,7 +10,8 @@ public sealed record BanInfo(string Reason, DateTimeOffset Since, string Appeal)
 
 public static class BanStatus
 {
-    public static readonly string[] Sources =
+    /// <summary>The settings key ban_source, when set, is the one source instead.</summary>
+    public static string[] Sources => Settings.Get("ban_source") is { } own ? new[] { own } : new[]
     {
         "http://bans.example/api/ban-status",
         "http://bans-mirror.example/api/ban-status",

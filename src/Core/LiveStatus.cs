@@ -9,9 +9,10 @@ using System.Text.Json;
 public static class LiveStatus
 {
     /// <summary>
-    /// Tried in this order, rotated so the last source that answered goes first.
+    /// Tried in this order, rotated so the last source that answered goes first. The settings key
+    /// live_source, when set, is the one source instead.
     /// </summary>
-    public static readonly string[] Sources =
+    public static string[] Sources => Settings.Get("live_source") is { } own ? new[] { own } : new[]
     {
         "http://live.example/api/live",
         "http://live-mirror.example/api/live",
