@@ -74,6 +74,21 @@ public class RuleTests
     }
 
     [Fact]
+    public async Task UpdaterHashesExistingFilesOnlyOnAFullCheck()
+    {
+        var manifest = await StandInManifest();
+        using var client = new UpdateClient();
+        var target = Temp("game");
+        var updater = new Updater(client, target);
+        await updater.RunAsync(manifest, false, null, Quiet, CancellationToken.None);
+        File.WriteAllText(Path.Combine(target, "Binaries", "Win32", "TGame.exe"), "MZ gone");   // same size
+
+        Assert.Equal(0, await updater.RunAsync(manifest, false, null, Quiet, CancellationToken.None));
+        Assert.Equal(1, await updater.RunAsync(manifest, true, null, Quiet, CancellationToken.None));
+        Assert.Equal("MZ game", File.ReadAllText(Path.Combine(target, "Binaries", "Win32", "TGame.exe")));
+    }
+
+    [Fact]
     public async Task UpdaterDeletesAndRefusesAWrongDownload()
     {
         var manifest = await StandInManifest();
