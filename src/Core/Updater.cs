@@ -65,9 +65,9 @@ public sealed class Updater(UpdateClient client, string root)
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             var seed = seedFrom is null ? null : new FileInfo(SafePath.Under(seedFrom, file.Path));
             // A copy from the seed folder that doesn't hash right is replaced by a download.
-            if (seed is { Exists: true } && seed.Length == file.Size)
-                File.Copy(seed.FullName, part, overwrite: true);
-            if (!File.Exists(part) || await Hash.FileAsync(part, ct) != file.Sha256)
+            var copied = seed is { Exists: true } && seed.Length == file.Size;
+            if (copied) File.Copy(seed!.FullName, part, overwrite: true);
+            if (!copied || await Hash.FileAsync(part, ct) != file.Sha256)
             {
                 await DownloadAsync(manifest.ReleaseId, file, part, done, total, progress, ct);
                 if (new FileInfo(part).Length != file.Size || await Hash.FileAsync(part, ct) != file.Sha256)
