@@ -580,7 +580,7 @@ public partial class MainWindow
     void Folder_Click(object sender, RoutedEventArgs e)
     {
         if (root != null && Directory.Exists(root))
-            System.Diagnostics.Process.Start("explorer.exe", root);
+            System.Diagnostics.Process.Start("explorer.exe", root)?.Dispose();
     }
 
     async void Report_Click(object sender, RoutedEventArgs e)
@@ -640,17 +640,23 @@ public partial class MainWindow
         try
         {
             // The launcher relaunches itself elevated just to clear the flags. The root is quoted
-            // because it can contain spaces.
-            var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!, "--clear-runasadmin \"" + root + "\"")
+            // because it can contain spaces; a trailing backslash is doubled so it can't escape
+            // the closing quote.
+            var psi = new System.Diagnostics.ProcessStartInfo(Environment.ProcessPath!,
+                "--clear-runasadmin \"" + root + (root.EndsWith('\\') ? "\\" : "") + "\"")
             {
                 UseShellExecute = true,
                 Verb = "runas",
                 WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
             };
-            using var process = System.Diagnostics.Process.Start(psi)!;
-            // The wait is capped at 60 seconds. The flags are re-read either way, so a helper that
-            // is still running shows up as "still set".
-            process.WaitForExit(60_000);
+            // The prompt and the wait run off the UI thread, so the window keeps painting. The wait
+            // is capped at 60 seconds. The flags are re-read either way, so a helper that is still
+            // running shows up as "still set".
+            await Task.Run(() =>
+            {
+                using var process = System.Diagnostics.Process.Start(psi)!;
+                process.WaitForExit(60_000);
+            });
         }
         catch (System.ComponentModel.Win32Exception cancelled) when (cancelled.NativeErrorCode == 1223)
         {
@@ -682,7 +688,9 @@ public partial class MainWindow
                 "Fix access", "Not now"))
             throw new LauncherError("Game files in " + root + " can't be opened. Click Play and choose \"Fix access\".");
         Show("Fixing game folder access…", 0, "Approve the Windows permission prompt.");
-        FolderAccess.Grant(root);
+        // Off the UI thread too: icacls can take minutes on a large folder.
+        var folder = root;
+        await Task.Run(() => FolderAccess.Grant(folder));
         blocked = FolderAccess.Blocked(root);
         if (blocked.Count > 0)
             throw new LauncherError("Windows still blocks " + string.Join(", ", blocked) + ". " +

@@ -152,7 +152,7 @@ public static class SelfTest
                     && afterBlocked == Path.Combine(empty, "AF Reborn")
                     && plan.Root == afterBlocked
                     && Directory.Exists(Path.Combine(afterBlocked, ".af-reborn"));
-                if (prior is not null) GameInstall.Save(prior);
+                GameInstall.Save(prior);
 
                 var ok = choice && !Ours(china!) && Ours(reborn) && !Ours(empty)
                     && configOnly && onlyChina.Root is null && onlyChina.SeedFrom == china

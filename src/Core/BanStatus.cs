@@ -13,9 +13,9 @@ public static class BanStatus
     /// <summary>The settings key ban_source, when set, is the one source instead.</summary>
     public static string[] Sources => Settings.Get("ban_source") is { } own ? new[] { own } : new[]
     {
-        "http://bans.example/api/ban-status",
-        "http://bans-mirror.example/api/ban-status",
-        "http://203.0.113.10/api/ban-status",
+        "https://bans.example/api/ban-status",
+        "https://bans-mirror.example/api/ban-status",
+        "https://203.0.113.10/api/ban-status",
     };
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(6) };
 

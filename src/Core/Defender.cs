@@ -64,7 +64,7 @@ public static class Defender
             new[] { "-NoProfile", "-NonInteractive", "-ExecutionPolicy", "Bypass", "-Command", command })
         { UseShellExecute = false, CreateNoWindow = true };
         using var p = Process.Start(psi)!;
-        p.WaitForExit(45000);
-        return p.ExitCode == 0 ? 0 : 3;
+        // Still running after 45 s counts as failed too.
+        return p.WaitForExit(45000) && p.ExitCode == 0 ? 0 : 3;
     }
 }

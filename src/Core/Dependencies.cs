@@ -178,6 +178,9 @@ public static class Dependencies
             // 3010 is the code InstallFromCache returns when any installer asked for a restart.
             if (child.ExitCode == 3010)
                 throw new LauncherError("Windows needs a restart to finish installing. Restart your PC, then open the launcher again.");
+            // 2 is a damaged cache file, 4 and 5 a failed installer.
+            if (child.ExitCode != 0)
+                throw new LauncherError("The game's Microsoft components could not be installed. Click Play to try again.");
         }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
         {
@@ -197,23 +200,24 @@ public static class Dependencies
         foreach (var r in Catalog().Where(r => ids.Split(',').Contains(r.Id)))
         {
             var exe = Path.Combine(CacheDir, r.Id + ".exe");
-            // TOCTOU-safe: hash the exact bytes we will execute.
-            using (var stream = File.OpenRead(exe))
-            {
-                // The hex is lowercased, so a catalog Sha256 matches only when it is written in
-                // lowercase hex.
-                if (stream.Length != r.Size ||
-                    Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != r.Sha256)
-                    return 2;
-            }
+            // TOCTOU-safe: hash the exact bytes we will execute, and keep the file open (shared
+            // for reading only) until the installer has run, so nobody can replace it in between.
+            using var stream = File.OpenRead(exe);
+            // The hex is lowercased, so a catalog Sha256 matches only when it is written in
+            // lowercase hex.
+            if (stream.Length != r.Size ||
+                Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != r.Sha256)
+                return 2;
             int code;
             if (r.Id == "directx")
             {
-                var extracted = Path.Combine(CacheDir, "directx");
+                // Extracted under Program Files, where only administrators can write, so DXSETUP
+                // and its files can't be replaced before they run.
+                var extracted = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                    "AF Reborn Runtimes", "directx");
                 Directory.CreateDirectory(extracted);
-                // The DirectX package is first extracted quietly into runtimes\directx, and
-                // DXSETUP then installs from there. A failed extraction returns 4, so 5 means an
-                // installer itself failed.
+                // The DirectX package is first extracted quietly there, and DXSETUP then installs
+                // from there. A failed extraction returns 4, so 5 means an installer itself failed.
                 if (Run(exe, $"/Q /T:\"{extracted}\"") != 0) return 4;
                 code = Run(Path.Combine(extracted, "DXSETUP.exe"), "/silent");
             }

@@ -144,6 +144,8 @@ public sealed class DiscordPresence : IDisposable
             try { await pipe.ConnectAsync(300, stop.Token); return pipe; }
             catch (Exception ex) when (ex is TimeoutException or IOException or UnauthorizedAccessException)
             { await pipe.DisposeAsync(); }
+            // Dispose cancelled the wait: the pipe is released too, and the loop stops.
+            catch (OperationCanceledException) { await pipe.DisposeAsync(); throw; }
         }
         return null;
     }

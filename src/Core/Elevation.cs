@@ -38,8 +38,9 @@ public static class Elevation
         {
             arguments.Add(RootArg);
             // Quoted so a root containing spaces arrives as one argument, for example --autoplay
-            // --game-root "C:\Games\AFR".
-            arguments.Add('"' + gameRoot + '"');
+            // --game-root "C:\Games\AFR". A trailing backslash (a drive root such as D:\) is
+            // doubled, or it would escape the closing quote.
+            arguments.Add('"' + gameRoot + (gameRoot.EndsWith('\\') ? "\\" : "") + '"');
         }
         try
         {

@@ -115,9 +115,8 @@ public static class FolderAccess
         {
             var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true };
             using var p = Process.Start(psi)!;
-            // Each tool gets up to 240,000 ms.
-            p.WaitForExit(240_000);
-            return p.ExitCode;
+            // Each tool gets up to 240,000 ms; one still running then counts as failed (-1).
+            return p.WaitForExit(240_000) ? p.ExitCode : -1;
         }
         // Remove any deny ACE for the user first: an explicit DENY beats every ALLOW.
         Run("icacls.exe", [root, "/remove:d", "*" + sid, "/T", "/C", "/Q"]);

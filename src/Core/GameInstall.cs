@@ -174,7 +174,8 @@ public static class GameInstall
 
     public static string? SavedRoot() => Settings.Get("game_root");
 
-    public static void Save(string root) => Settings.Set("game_root", root);
+    /// <summary>Null forgets the saved folder.</summary>
+    public static void Save(string? root) => Settings.Set("game_root", root);
 
     /// <summary>Remember a folder the player chose. Another server's install is refused with a message; a
     /// folder that is not a game but already holds files gets an "AF Reborn" subfolder inside it.</summary>

@@ -59,8 +59,9 @@ public static class HangWatch
             // Newest rely on. A second dump within the same second hits CreateNew, throws
             // IOException and returns null below.
             var path = Path.Combine(DumpFolder, $"tgame-hang-{DateTime.UtcNow:yyyyMMdd-HHmmss}.dmp");
-            // PROCESS_QUERY_INFORMATION | PROCESS_VM_READ
-            var process = HangNative.OpenProcess(0x0400 | 0x0010, false, pid);
+            // PROCESS_QUERY_INFORMATION | PROCESS_VM_READ | PROCESS_DUP_HANDLE (the handle data
+            // needs it)
+            var process = HangNative.OpenProcess(0x0400 | 0x0010 | 0x0040, false, pid);
             if (process == IntPtr.Zero)
             {
                 Log.Info("hang dump: cannot open game process (error " + Marshal.GetLastWin32Error() + ")");
@@ -87,8 +88,8 @@ public static class HangWatch
                     CallbackRoutine = Marshal.GetFunctionPointerForDelegate(extraCallback),
                     CallbackParam = IntPtr.Zero
                 };
-                var callbackPtr = Marshal.AllocHGlobal(Marshal.SizeOf(callbackInfo));
                 using var file = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+                var callbackPtr = Marshal.AllocHGlobal(Marshal.SizeOf(callbackInfo));
                 bool ok;
                 int code;
                 try

@@ -37,10 +37,10 @@ public static class HostsFile
             foreach (var line in File.ReadAllLines(PathToHosts))
             {
                 // The first field is the address and the rest are names; text after '#' is
-                // ignored. If a name appears twice, the later line wins here.
+                // ignored. If a name appears twice, the first line wins, as in the system resolver.
                 var fields = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 for (var i = 1; i < fields.Length; i++)
-                    mapped[fields[i]] = fields[0];
+                    mapped.TryAdd(fields[i], fields[0]);
             }
             // Every name must map to exactly this host. Any read failure counts as not configured.
             return Names.All(n => mapped.TryGetValue(n, out var address) && address == host);

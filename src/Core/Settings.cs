@@ -31,7 +31,7 @@ public static class Settings
         lock (Gate) { return Load()[key]?.GetValue<string>(); }
     }
 
-    public static void Set(string key, string value)
+    public static void Set(string key, string? value)
     {
         lock (Gate)
         {

@@ -13,12 +13,19 @@ public class JobTests
     [InlineData("discover")]
     [InlineData("recover")]
     [InlineData("configcache")]
-    [InlineData("ban")]
     [InlineData("discord")]
     public void SelfTestModePasses(string mode)
     {
         var (code, report) = SelfTest(mode);
         Assert.True(code == 0, report);
+    }
+
+    [Fact]
+    public void BanNoticeParsesAndIsFetchedOnlyOverHttps()
+    {
+        var (code, report) = SelfTest("ban");
+        Assert.True(code == 0, report);
+        Assert.All(BanStatus.Sources, source => Assert.StartsWith("https://", source));
     }
 
     [Fact]
