@@ -37,8 +37,7 @@ public static class Defender
                 "--defender-exclude \"" + string.Join('|', folders) + "\"")
             { UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden };
             using var p = Process.Start(psi)!;
-            p.WaitForExit(60000);
-            if (p.ExitCode != 0) return false;
+            if (!p.WaitForExit(60000) || p.ExitCode != 0) return false;
         }
         catch (System.ComponentModel.Win32Exception w) when (w.NativeErrorCode == 1223)
         {
