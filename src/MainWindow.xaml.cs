@@ -689,8 +689,7 @@ public partial class MainWindow
             throw new LauncherError("Game files in " + root + " can't be opened. Click Play and choose \"Fix access\".");
         Show("Fixing game folder access…", 0, "Approve the Windows permission prompt.");
         // Off the UI thread too: icacls can take minutes on a large folder.
-        var folder = root;
-        await Task.Run(() => FolderAccess.Grant(folder));
+        await Task.Run(() => FolderAccess.Grant(root));
         blocked = FolderAccess.Blocked(root);
         if (blocked.Count > 0)
             throw new LauncherError("Windows still blocks " + string.Join(", ", blocked) + ". " +
