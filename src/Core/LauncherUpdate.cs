@@ -41,11 +41,11 @@ public static class LauncherUpdate
     /// </summary>
     private sealed class PinnedDownloader : Velopack.Sources.IFileDownloader
     {
-        private UpdateClient tx;
+        private UpdateClient client;
 
         public PinnedDownloader(UpdateClient client)
         {
-            tx = client;
+            this.client = client;
         }
 
         /// <summary>Refuses any address the feed doesn't say — scheme, origin, and the
@@ -55,8 +55,8 @@ public static class LauncherUpdate
             var uri = new Uri(url);
             // Scheme, exact host, port and an ordinal /launcher/ prefix must all match the origin.
             // A relative URL already fails in the Uri constructor.
-            if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != tx.Origin.Host
-                || uri.Port != tx.Origin.Port || !uri.AbsolutePath.StartsWith("/launcher/", StringComparison.Ordinal))
+            if (uri.Scheme != Uri.UriSchemeHttps || uri.Host != client.Origin.Host
+                || uri.Port != client.Origin.Port || !uri.AbsolutePath.StartsWith("/launcher/", StringComparison.Ordinal))
                 throw new LauncherError("Launcher update refused: unexpected address " + uri, null);
             return uri;
         }
@@ -64,7 +64,7 @@ public static class LauncherUpdate
         public async Task DownloadFile(string url, string targetFile, Action<int> progress,
             IDictionary<string, string> headers, double timeout, CancellationToken cancelToken)
         {
-            using var response = await tx.Http.GetAsync(
+            using var response = await client.Http.GetAsync(
                 Checked(url), HttpCompletionOption.ResponseHeadersRead, cancelToken);
             response.EnsureSuccessStatusCode();
             // An unknown length counts as 0, and then no progress is reported.
@@ -85,9 +85,9 @@ public static class LauncherUpdate
         }
 
         public async Task<byte[]> DownloadBytes(string url, IDictionary<string, string> headers, double timeout) =>
-            await tx.Http.GetByteArrayAsync(Checked(url));
+            await client.Http.GetByteArrayAsync(Checked(url));
 
         public async Task<string> DownloadString(string url, IDictionary<string, string> headers, double timeout) =>
-            await tx.Http.GetStringAsync(Checked(url));
+            await client.Http.GetStringAsync(Checked(url));
     }
 }
