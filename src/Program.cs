@@ -22,22 +22,22 @@ public static class Program
         // ---------------- Elevation helpers ----------------
         // Elevated copies of this program: writes that need administrator rights happen here and
         // the caller only waits. They do NOT start the game.
-        if (args is [ "--write-hosts", var update ])
-            return HostsFile.Write(update);
+        if (args is [ "--write-hosts", var host ])
+            return HostsFile.Write(host);
 
         // Each helper mode returns its result as the process exit code to the caller that is
         // waiting.
-        if (args is [ "--defender-exclude", var folder ])
-            return Defender.ExcludeElevated(folder);
+        if (args is [ "--defender-exclude", var folders ])
+            return Defender.ExcludeElevated(folders);
 
-        if (args is [ "--install-runtimes", var cache ])
-            return Dependencies.InstallFromCache(cache);
+        if (args is [ "--install-runtimes", var ids ])
+            return Dependencies.InstallFromCache(ids);
 
-        if (args is [ "--fix-permissions", var target ])
-            return FolderAccess.GrantElevated(target);
+        if (args is [ "--fix-permissions", var rootAndSid ])
+            return FolderAccess.GrantElevated(rootAndSid);
 
-        if (args is [ "--clear-runasadmin", var exe ])
-            return Compat.ClearMachineElevated(exe);
+        if (args is [ "--clear-runasadmin", var root ])
+            return Compat.ClearMachineElevated(root);
 
         // ---------------- Self-test ----------------
         // --self-test [args]: runs the self-test from the command line
@@ -48,8 +48,8 @@ public static class Program
         // --preview <out.png> card|full: renders the page to a PNG off-screen
         if (args is [ "--preview", var outPath, var view ])
         {
-            var app0 = new App();
-            app0.InitializeComponent();
+            var previewApp = new App();
+            previewApp.InitializeComponent();
             // Set before the window is built, so the window starts in preview mode.
             MainWindow.Preview = true;
             // Placed far off-screen and kept off the taskbar, so the preview never shows on the
