@@ -45,11 +45,11 @@ public static class SelfTest
                 Make("AF Reborn.lnk", target, target + ",0");
                 Make("Notepad.lnk", @"C:\Windows\notepad.exe", @"C:\Windows\notepad.exe,0");
 
-                var png = Shortcuts.WriteIcon("9.9.9", Path.Combine(root, "icons"));
+                var iconFile = Shortcuts.WriteIcon("9.9.9", Path.Combine(root, "icons"));
                 // The first pass must change exactly one shortcut. The second pass, without a
                 // logger, must change none.
-                var first = Shortcuts.Refresh([root], target, png, log.WriteLine);
-                var second = Shortcuts.Refresh([root], target, png, null);
+                var first = Shortcuts.Refresh([root], target, iconFile, log.WriteLine);
+                var second = Shortcuts.Refresh([root], target, iconFile, null);
 
                 string Icon(string name)
                 {
@@ -63,8 +63,8 @@ public static class SelfTest
                 // IsOurs must accept the launcher under the per-user AppData\Local folder and
                 // reject a same-named exe elsewhere.
                 var ok = first == 1 && second == 0
-                    && ours.Equals(png + ",0", StringComparison.OrdinalIgnoreCase)
-                    && new FileInfo(png).Length > 1000
+                    && ours.Equals(iconFile + ",0", StringComparison.OrdinalIgnoreCase)
+                    && new FileInfo(iconFile).Length > 1000
                     && other.EndsWith(@"notepad.exe,0", StringComparison.OrdinalIgnoreCase)
                     && Shortcuts.IsOurs(@"C:\Users\x\AppData\Local\PrideBex\PrideBex.exe", target, "PrideBex.exe")
                     && !Shortcuts.IsOurs(@"C:\Games\Other\PrideBex.exe", target, "PrideBex.exe");
@@ -484,21 +484,21 @@ public static class SelfTest
                 return settled && calls.Count == (responsive ? 0 : 1) && !stand.Alive ? 0 : 1;
             }
 
-            // Hang: wait until the watch reports a hang for the given seconds,
+            // Hang: wait until the watch reports a hang of the given process,
             // write a dump and package a report.
             if (args.Length > 1 && args[0] == "hang")
             {
                 // A non-numeric argument throws here and is reported as FAILED.
-                var seconds = int.Parse(args[1]);
+                var pid = int.Parse(args[1]);
                 var started = DateTime.UtcNow;
                 // The state is polled every 250 ms for at most 60 s. The dump is written even if
                 // no hang was seen.
-                while (!HangWatch.IsHung(seconds) && DateTime.UtcNow - started < TimeSpan.FromSeconds(60))
+                while (!HangWatch.IsHung(pid) && DateTime.UtcNow - started < TimeSpan.FromSeconds(60))
                     Thread.Sleep(250);
                 var waited = (DateTime.UtcNow - started).TotalSeconds;
-                log.WriteLine($"hung={HangWatch.IsHung(seconds)} detected_after={waited:0.0}s");
+                log.WriteLine($"hung={HangWatch.IsHung(pid)} detected_after={waited:0.0}s");
 
-                var dump = HangWatch.WriteDump(seconds);
+                var dump = HangWatch.WriteDump(pid);
                 var bytes = dump is null ? 0 : new FileInfo(dump).Length;
                 // A minidump opens with the MDMP signature.
                 var magic = dump is null ? "" : Encoding.ASCII.GetString(File.ReadAllBytes(dump), 0, 4);
@@ -544,14 +544,14 @@ public static class SelfTest
                 var progress = new Progress<UpdateStatus>(s => last = s.Message);
                 var watch = Stopwatch.StartNew();
                 var changed = updater.RunAsync(subset, false, null, progress, CancellationToken.None).GetAwaiter().GetResult();
-                var s1 = watch.Elapsed.TotalSeconds;
+                var firstSeconds = watch.Elapsed.TotalSeconds;
                 // Rerun: nothing left to fetch, everything already verified.
-                var changed2 = updater.RunAsync(subset, false, null, progress, CancellationToken.None).GetAwaiter().GetResult();
+                var rerunChanged = updater.RunAsync(subset, false, null, progress, CancellationToken.None).GetAwaiter().GetResult();
                 // And once more with a full check.
-                var changed3 = updater.RunAsync(subset, true, null, progress, CancellationToken.None).GetAwaiter().GetResult();
+                var fullCheckChanged = updater.RunAsync(subset, true, null, progress, CancellationToken.None).GetAwaiter().GetResult();
                 var totalBytes = files.Sum(f => f.Size);
-                log.WriteLine($"download {files.Count} files {totalBytes / 1048576.0:0.0} MB in {s1:0.0}s; " +
-                    $"installed={changed} rerun_changed={changed2} full_check_changed={changed3} last_status='{last}'");
+                log.WriteLine($"download {files.Count} files {totalBytes / 1048576.0:0.0} MB in {firstSeconds:0.0}s; " +
+                    $"installed={changed} rerun_changed={rerunChanged} full_check_changed={fullCheckChanged} last_status='{last}'");
 
                 // Damage the largest file under the cap and rerun to repair it.
                 var damaged = manifest.Files.Where(f => f.Size <= capBytes).OrderByDescending(f => f.Size).First();
@@ -567,8 +567,8 @@ public static class SelfTest
                 // Flushed so the installed version is on disk before the update manager is
                 // created.
                 log.Flush();
-                var um = new Velopack.UpdateManager(new Velopack.Sources.SimpleWebSource(new Uri(client.Origin, "launcher/")));
-                log.WriteLine($"is_installed={um.IsInstalled}");
+                var manager = new Velopack.UpdateManager(new Velopack.Sources.SimpleWebSource(new Uri(client.Origin, "launcher/")));
+                log.WriteLine($"is_installed={manager.IsInstalled}");
                 // The writer is closed before the update attempt, so the append to the report
                 // below does not collide with an open handle.
                 log.Close();
