@@ -49,12 +49,12 @@ public partial class MainWindow
         var args = Environment.GetCommandLineArgs();
         // --game-root is honoured only when the folder exists. It is saved before the first check
         // so the plan picks it up.
-        var rootArg = Array.IndexOf(args, "--game-root");
+        var rootArg = Array.IndexOf(args, Elevation.RootArg);
         if (rootArg >= 0 && rootArg + 1 < args.Length && Directory.Exists(args[rootArg + 1]))
         {
             GameInstall.Save(args[rootArg + 1]);
         }
-        var autoPlay = args.Contains("--autoplay");
+        var autoPlay = args.Contains(Elevation.AutoPlayArg);
         // In preview the Loaded handler is never attached, so nothing touches the network.
         if (Preview) return;
         Loaded += async (_, _) =>
@@ -451,7 +451,7 @@ public partial class MainWindow
             }
             // The setting is written before the restart so the elevated instance sees it. It is
             // reset below if the elevated restart does not happen.
-            PrideBex.Launcher.Core.Settings.Set("run_as_admin", "1");
+            PrideBex.Launcher.Core.Settings.Set(Elevation.SettingKey, "1");
             if (PrideBex.Launcher.Core.Elevation.Restart(root!, autoPlay: true))
             {
                 // Cancel first so the live loop and pending awaits stop before the application
@@ -460,7 +460,7 @@ public partial class MainWindow
                 System.Windows.Application.Current.Shutdown();
                 return;
             }
-            PrideBex.Launcher.Core.Settings.Set("run_as_admin", "0");
+            PrideBex.Launcher.Core.Settings.Set(Elevation.SettingKey, "0");
             Fail(new LauncherError("Windows permission was not given. Click Play to try again."));
             return;
         }

@@ -74,7 +74,7 @@ public static class Program
 
         // The user's "Run as Administrator" choice: relaunch once elevated before any UI or file
         // work happens. Only a plain start does this, and a failed elevation (UAC declined) does not loop.
-        if (args.Length == 0 && Settings.Get("run_as_admin") == "1"
+        if (args.Length == 0 && Settings.Get(Elevation.SettingKey) == "1"
             && !Elevation.IsElevated && Elevation.Restart(GameInstall.SavedRoot()))
             return 0;
 
