@@ -310,21 +310,21 @@ public static class SelfTest
                 // Starting from the last install, which the predicate marks as ours, recovery
                 // leads back to the client it moved away from.
                 var partial = GameInstall.RecoverOriginal(lastInstall, roots, r => r == lastInstall);
-                var all = GameInstall.RecoverOriginal(chosen, roots, r => r == lastInstall);
+                var fromChosen = GameInstall.RecoverOriginal(chosen, roots, r => r == lastInstall);
                 // None of these three calls must recover anything.
                 var leadsAway = GameInstall.RecoverOriginal(asReborn, [asChina], r => r == lastInstall);
-                var yours = GameInstall.RecoverOriginal(lastInstall, [asChina], r => r == lastInstall);
+                var fromOnlyChina = GameInstall.RecoverOriginal(lastInstall, [asChina], r => r == lastInstall);
 
                 var futureBefore = Ours(asFuture);
                 GameInstall.AddServerHost("203.0.113.7");
                 var futureAfter = Ours(asFuture);
                 log.WriteLine($"ours(new ip)={Ours(asReborn)} ours(china)={Ours(asChina)} ours(future) before/after manifest={futureBefore}/{futureAfter}");
                 log.WriteLine($"log roots={string.Join(" | ", roots)}");
-                log.WriteLine($"recover(partial)={partial ?? "-"} recover(chosen)={all ?? "-"} recover(complete)={leadsAway ?? "-"} recover(only china)={yours ?? "-"}");
+                log.WriteLine($"recover(partial)={partial ?? "-"} recover(chosen)={fromChosen ?? "-"} recover(complete)={leadsAway ?? "-"} recover(only china)={fromOnlyChina ?? "-"}");
 
                 var ok = Ours(asReborn) && !Ours(asChina) && !futureBefore && futureAfter
                     && roots.Count == 1 && roots[0] == asReborn
-                    && partial == asReborn && all is null && leadsAway is null && yours is null;
+                    && partial == asReborn && fromChosen is null && leadsAway is null && fromOnlyChina is null;
                 Directory.Delete(basePath, true);
                 return ok ? 0 : 1;
             }
