@@ -107,8 +107,8 @@ public partial class MainWindow
         LiveMatches.Text = snapshot.MatchesRunning.ToString("N0");
         LiveRoomsTitle.Text = snapshot.Rooms.Count == 0 ? "ROOMS" : $"ROOMS  ·  {snapshot.Rooms.Count}";
         LiveEmpty.Visibility = snapshot.Rooms.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-        var playing = (Brush)FindResource("Accent");
-        var waiting = (Brush)FindResource("Ok");
+        var playingBrush = (Brush)FindResource("Accent");
+        var waitingBrush = (Brush)FindResource("Ok");
         // Blank mode, map or host parts are skipped, for example "Survival  ·  Factory 1  ·
         // Nomad7". A capacity of 0 shows only the player count.
         LiveRooms.ItemsSource = snapshot.Rooms.Select(r => new LiveRoomView(
@@ -116,7 +116,7 @@ public partial class MainWindow
             string.Join("  ·  ", new[] { r.Mode, r.Map, r.Host }.Where(x => !string.IsNullOrWhiteSpace(x))),
             r.Capacity > 0 ? $"{r.Players}/{r.Capacity}" : r.Players.ToString(),
             r.Playing ? "PLAYING" : "WAITING",
-            r.Playing ? playing : waiting,
+            r.Playing ? playingBrush : waitingBrush,
             r.Locked ? Visibility.Visible : Visibility.Collapsed)).ToList();
         UpdateLiveAge();
         UpdateLiveMore();
